@@ -450,7 +450,7 @@ namespace TalvoNix.Mobile.SDK
                 ConvertToAnimationOptions(e.AnimationCurve),
                 () =>
                 {
-                    _chatInputView.ToggleBottomSafeAreaBuffer(shouldToggleOn: true);
+                    _chatInputView.ToggleBottomSafeAreaBuffer(isNeeded: true);
                     _toolbarBottomConstraint.Constant = 0;
                 },
                 null
