@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using AVFoundation;
 using UIKit;
 using Xamarin.Essentials;
@@ -9,7 +10,7 @@ namespace TalvoNix.Mobile.SDK.Tests
     public class ChatViewControllerTests
     {
         [Fact]
-        public void PresentingPostsTheFirstMessageOnceAndShowsTheGreetingOnce()
+        public async Task PresentingPostsTheFirstMessageOnceAndShowsTheGreetingOnce()
         {
             using var screen = new ChatScreen();
             Assert.True(screen.RunUntil(() => screen.Rows == 1));
@@ -19,8 +20,8 @@ namespace TalvoNix.Mobile.SDK.Tests
 
             var rest = screen.Test.Rest();
             rest.conversationId = screen.Posted()[0].ConversationId;
-            Assert.True(rest.PostConvoMessageAsync("", false, true).Result);
-            screen.Run(3.5);
+            Assert.True(await rest.PostConvoMessageAsync("", false, true));
+            screen.Run(4);
             Assert.Equal(1, screen.Rows);
         }
 
