@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using ChannelConnector;
 using Foundation;
@@ -77,22 +76,6 @@ namespace TalvoNix.Mobile.SDK.Tests
             Input.InputTextView.InsertText(text);
             Input.SendButton.Tap();
         });
-
-        public static string Printed(Action action)
-        {
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
 
         public void Dispose() => Test.Dispose();
     }

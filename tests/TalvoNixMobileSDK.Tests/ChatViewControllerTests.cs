@@ -89,7 +89,7 @@ namespace TalvoNix.Mobile.SDK.Tests
         }
 
         [Fact]
-        public void CellsShowTheAgentOnIncomingRowsAndUnderlineAndOpenLinks()
+        public async Task CellsShowTheAgentOnIncomingRowsAndUnderlineAndOpenLinks()
         {
             var outgoing = new TalvoNixOutgoingCell(UITableViewCellStyle.Default, "Outgoing") { Message = new TalvoNixMessage(TalvoNixMessageType.Outgoing, "no links", "", "1", false) };
             const string text = "See https://a.example/x and www.b.example now";
@@ -106,8 +106,8 @@ namespace TalvoNix.Mobile.SDK.Tests
             Assert.Equal((text.IndexOf("www"), "www.b.example".Length), ((int)range.Location, (int)range.Length));
             Assert.Null(attributed.GetAttribute(UIStringAttributeKey.UnderlineStyle, 0, out _));
 
-            Assert.Equal("open https://a.example/x\nopen www.b.example\n", ChatScreen.Printed(incoming.MessageLabel.Tap));
-            Assert.Equal("", ChatScreen.Printed(outgoing.MessageLabel.Tap));
+            Assert.Equal("open https://a.example/x\nopen www.b.example\n", await TestServer.Printed(() => { incoming.MessageLabel.Tap(); return Task.CompletedTask; }));
+            Assert.Equal("", await TestServer.Printed(() => { outgoing.MessageLabel.Tap(); return Task.CompletedTask; }));
         }
 
         [Fact]

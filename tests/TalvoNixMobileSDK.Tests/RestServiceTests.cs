@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -121,19 +120,9 @@ namespace TalvoNix.Mobile.SDK.Tests
         {
             using var test = new TestServer();
             var rest = test.Rest(debug: true);
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                Assert.True(await rest.PostConvoMessageAsync("hello", false, false));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("\"authenticationData\":{\"token\":\"***\"}", log.ToString());
-            Assert.DoesNotContain("\"token\":\"secret-token\"", log.ToString());
+            string log = await TestServer.Printed(async () => Assert.True(await rest.PostConvoMessageAsync("hello", false, false)));
+            Assert.Contains("\"authenticationData\":{\"token\":\"***\"}", log);
+            Assert.DoesNotContain("\"token\":\"secret-token\"", log);
         }
     }
 }

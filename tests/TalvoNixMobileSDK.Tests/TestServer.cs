@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using ChannelConnector;
 using Newtonsoft.Json;
 using TalvoNix.Mobile.SDK;
@@ -41,6 +43,25 @@ namespace TalvoNix.Mobile.SDK.Tests
 
         public TalvoNixRestService Rest(bool withUser = true, string key = Key, bool debug = false, string url = null) =>
             new TalvoNixRestService(JsonConvert.DeserializeObject<TalvoNixConfigManagerService>(ConfigJson(withUser, key, debug, url), TalvoNixJsonHelper.JsonSettings), "device-1");
+
+        /// <summary>
+        /// What the action writes to the console.
+        /// </summary>
+        public static async Task<string> Printed(Func<Task> action)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                await action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
 
         public void Dispose() => Server.Dispose();
     }
