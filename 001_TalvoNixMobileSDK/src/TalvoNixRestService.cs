@@ -172,7 +172,7 @@ namespace TalvoNix.Mobile.SDK
         {
             try
             {
-                HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
+                using HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
                 HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events"), getTimeoutMilliseconds);
 
                 if (response != null)
@@ -242,7 +242,7 @@ namespace TalvoNix.Mobile.SDK
                     abeHeaderGetConvAttemptCount++;
                     abeHeaderGetConvPending = true;
 
-                    HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
+                    using HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
                     HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events" + cursor), getTimeoutMilliseconds);
 
                     if (response != null && (int)response.StatusCode == 200)
@@ -273,15 +273,15 @@ namespace TalvoNix.Mobile.SDK
             return null;
         }
         /// <summary>
-        /// Signs and posts "{}". Returns true whenever the response body parses as a JSON object,
-        /// whatever the status. conversationId is null if that field is absent.
+        /// Signs and posts "{}". Returns true only for a 200 response whose body parses as a JSON
+        /// object. conversationId is null if that field is absent.
         /// </summary>
         public async Task<bool> PostConvoStartAsync() {
             abeHeaderConversationStartAttemptCount++;
 
             try
             {
-                var client = CreateHttpClientWithHmac("{}");
+                using var client = CreateHttpClientWithHmac("{}");
 
                 var response = await MakeRequestWithTimeoutAsync(client.PostAsync(GetConvoEndpoint(), ConvertToHttpContent("{}")), postTimeoutMilliseconds);
 
@@ -289,7 +289,7 @@ namespace TalvoNix.Mobile.SDK
                 var body = await response.Content.ReadAsStringAsync();
                 var obj = JObject.Parse(body);
                 conversationId = (string)obj["conversationId"];
-                return true;
+                return IsSuccessful(response);
             }
             catch (Exception ex)
             {
@@ -305,8 +305,7 @@ namespace TalvoNix.Mobile.SDK
         {
             try
             {
-                // The body is signed as ASCII but sent as UTF-8. This typographic apostrophe is
-                // therefore dropped before either step.
+                // This typographic apostrophe is dropped before the body is signed and sent.
                 utterance = System.Text.RegularExpressions.Regex.Replace(utterance, "[’]", "");
                 // Line breaks are removed without adding spaces, so "a\nb" is sent as "ab".
                 utterance = utterance.Replace("\n", "").Replace("\r", "");
@@ -341,7 +340,7 @@ namespace TalvoNix.Mobile.SDK
                 abeHeaderPostMessageAttemptCount++;
                 abeHeaderPostMessagePending = true;
 
-                HttpClient client = CreateHttpClientWithHmac(body);
+                using HttpClient client = CreateHttpClientWithHmac(body);
                 HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.PostAsync(endpoint, ConvertToHttpContent(body)), postTimeoutMilliseconds);
 
                 // Any response that arrives in time is counted here, whatever its status.
@@ -371,7 +370,8 @@ namespace TalvoNix.Mobile.SDK
 
         /// <summary>
         /// The caller has already started the request. When offline, or when the delay wins the
-        /// race, the request is left running and OperationCanceledException is thrown.
+        /// race, OperationCanceledException is thrown and the request runs until the caller
+        /// disposes its client.
         /// </summary>
         private async Task<HttpResponseMessage> MakeRequestWithTimeoutAsync(Task<HttpResponseMessage> requestTask, TimeSpan timeout) {
             if (CheckInternetConnection()) {
@@ -547,13 +547,13 @@ namespace TalvoNix.Mobile.SDK
         }
 
         /// <summary>
-        /// Key and input are encoded as ASCII, so each non-ASCII character is hashed as '?'. Each
+        /// Key and input are encoded as UTF-8, the encoding the body is sent in. Each
         /// of the 20 hash bytes becomes two lowercase hex digits, e.g. 10 becomes "0a".
         /// </summary>
         private string GenerateHmac(string input, string key) {
-            HMACSHA1 hash = new HMACSHA1(Encoding.ASCII.GetBytes(key));
+            using HMACSHA1 hash = new HMACSHA1(Encoding.UTF8.GetBytes(key));
 
-            byte[] bodyBytes = Encoding.ASCII.GetBytes(input);
+            byte[] bodyBytes = Encoding.UTF8.GetBytes(input);
             MemoryStream stream = new MemoryStream(bodyBytes);
 
             return hash.ComputeHash(stream).Aggregate("", (s, e) => s + String.Format("{0:x2}", e), s => s);

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace TalvoNix.Mobile.SDK
 {
     /// <summary>
-    /// Builds the JSON body by string concatenation. Only the utterance is escaped.
+    /// Builds the JSON body by string concatenation. The utterance, user id and token are escaped.
     /// </summary>
     public class TalvoNixRestServicePayloadGenerator
     {
@@ -21,9 +21,9 @@ namespace TalvoNix.Mobile.SDK
 
         private string CreateUserPayload(string id, string userAuthToken)
         {
-            // id and userAuthToken are inserted without escaping, so they must not contain quotes
-            // or backslashes.
-            return "\"user\":" + "{\"id\":\"" + id + "\",\"authenticationData\":{\"token\":\"" + userAuthToken +"\"}" +"}";
+            // JsonConvert.ToString adds the quotes and escapes quotes, backslashes and control
+            // characters.
+            return "\"user\":" + "{\"id\":" + JsonConvert.ToString(id) + ",\"authenticationData\":{\"token\":" + JsonConvert.ToString(userAuthToken) +"}" +"}";
         }
 
         private string CreateMetadataPayload()

@@ -40,6 +40,12 @@ namespace TalvoNix.Mobile.SDK
             set
             {
                 msg = value;
+                // A reused cell first drops the previous message's constraints, agent items and
+                // tap handler.
+                ContentView.RemoveConstraints(ContentView.Constraints);
+                AgentLabel.RemoveFromSuperview();
+                AgentLogoCircle?.RemoveFromSuperview();
+                MessageLabel.GestureRecognizers = new UIGestureRecognizer[0];
 
                 // The first message of a run sits 22pt below the cell top, later ones 2pt. This
                 // must be set before the constraint methods read topPadding.
@@ -104,14 +110,14 @@ namespace TalvoNix.Mobile.SDK
         }
 
         /// <summary>
-        /// Opens every link found in the message, in order. A message with no links does nothing on
-        /// tap.
+        /// Opens every link found in the message, in order; a "www." link opens over http. A
+        /// message with no links does nothing on tap.
         /// </summary>
         void TappedLabel()
         {
             foreach (Match match in linkParser.Matches(msg.Text))
             {
-                UIApplication.SharedApplication.OpenUrl(new NSUrl(match.Value));
+                UIApplication.SharedApplication.OpenUrl(new NSUrl(match.Value.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? "http://" + match.Value : match.Value));
             }
         }
 

@@ -83,8 +83,7 @@ namespace TalvoNix.Mobile.SDK
 
                     // With scrolling off, the text view grows with its content between the 40 and
                     // 300pt height limits. Past 150 characters it scrolls instead.
-                    if (InputTextView.Text.Length > 150)
-                        InputTextView.ScrollEnabled=true;
+                    InputTextView.ScrollEnabled = InputTextView.Text.Length > 150;
                 };
 
             this.InputTextView.Layer.BorderColor = InputBorderColor.CGColor;
@@ -130,7 +129,6 @@ namespace TalvoNix.Mobile.SDK
             // 60pt circle drawn behind the mic glyph; the button is centred in the bar.
             this.MicroPhoneButton.SetBackgroundImage(CircleImage(60, TalvoNixConfigManagerUI.LargeMicrophoneButtonBackgroundColor.ToUIColor(), false), UIControlState.Normal);
 
-            AddConstraints(centerX, centerY);
 
 
             RecognizedSpeechLabel = new UILabel
@@ -148,6 +146,7 @@ namespace TalvoNix.Mobile.SDK
             // after this line because it references these views and SpeechWave, which
             // AddSoundWaveAnimation creates.
             AddSubviews(this.InputTextView, this.SendButton, AddSoundWaveAnimation(), this.RecognizedSpeechLabel,this.MicroPhoneButton);
+            AddConstraints(centerX, centerY);
             SetContraints();
         }
 
@@ -193,7 +192,8 @@ namespace TalvoNix.Mobile.SDK
             SpeechWave.LoopAnimation = true;
             SpeechWave.Play();
             SpeechWave.TranslatesAutoresizingMaskIntoConstraints = false;
-
+            // Added here so that its constraints relate views in one hierarchy.
+            AddSubview(SpeechWave);
 
             NSLayoutConstraint rightConstraint = NSLayoutConstraint.Create(SpeechWave, NSLayoutAttribute.Right, NSLayoutRelation.Equal, this, NSLayoutAttribute.Right, 1f, -100);
             NSLayoutConstraint leftConstraint = NSLayoutConstraint.Create(SpeechWave, NSLayoutAttribute.Left, NSLayoutRelation.Equal, this, NSLayoutAttribute.Left, 1f, 100f);

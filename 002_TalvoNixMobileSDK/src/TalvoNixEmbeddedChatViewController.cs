@@ -402,7 +402,7 @@ namespace TalvoNix.Mobile.SDK
                 View.AddConstraint(leadingViewConstraint);
                 var trailingViewConstraint = NSLayoutConstraint.Create(_toolbar, NSLayoutAttribute.Trailing, NSLayoutRelation.Equal, View, NSLayoutAttribute.Trailing, 1, 0);
                 View.AddConstraint(trailingViewConstraint);
-                _toolbarBottomConstraint = NSLayoutConstraint.Create(View, NSLayoutAttribute.Bottom, NSLayoutRelation.Equal, _toolbar, NSLayoutAttribute.Bottom, 1, 0);
+                _toolbarBottomConstraint = NSLayoutConstraint.Create(_toolbar, NSLayoutAttribute.Bottom, NSLayoutRelation.Equal, View, NSLayoutAttribute.Bottom, 1, 0);
                 View.AddConstraint(_toolbarBottomConstraint);
             }
 
@@ -432,9 +432,8 @@ namespace TalvoNix.Mobile.SDK
                 ConvertToAnimationOptions(e.AnimationCurve),
                 () =>
                 {
-                    // The keyboard height is negated. With the anchor constraint built on iOS 11
-                    // and later, toolbar bottom equals view bottom plus this constant, so the
-                    // toolbar rises by the keyboard height.
+                    // The keyboard height is negated. Both constraints make toolbar bottom equal
+                    // view bottom plus this constant, so the toolbar rises by the keyboard height.
                     _toolbarBottomConstraint.Constant = -UIKeyboard.BoundsFromNotification(e.Notification).Height;
                     _chatInputView.ToggleBottomSafeAreaBuffer(false);
                 },
@@ -708,7 +707,9 @@ namespace TalvoNix.Mobile.SDK
             try
             {
                 // If no speech result arrives within five seconds, this ends the session without
-                // sending. Any result replaces this timer before it fires.
+                // sending. Any result replaces this timer before it fires. A timer left from an
+                // earlier session is stopped so that it cannot end this one.
+                _timer?.Invalidate();
                 _timer = NSTimer.CreateRepeatingScheduledTimer(5, e => {
                     DidFinishTalk(false);
                 });

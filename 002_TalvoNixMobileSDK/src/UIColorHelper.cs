@@ -11,15 +11,15 @@ namespace TalvoNix.Mobile.SDK
             UIColor.FromRGB(rgbTuple.R, rgbTuple.G, rgbTuple.B);
 
         /// <summary>
-        /// Weighted sum with weights 299/587/114, e.g. (0,0,255) gives 0.29 and (0,255,0) gives
-        /// 1.50.
+        /// Weighted sum with weights 299/587/114, scaled to 0–1, e.g. (0,0,255) gives 0.11 and
+        /// (0,255,0) gives 0.59.
         /// </summary>
         public static bool IsLight(this (int R, int G, int B) rgbTuple)
         {
             double Threshold = 0.5;
             var result = (rgbTuple.R * 299 +
                       rgbTuple.G * 587 +
-                      rgbTuple.B * 114) / 100000f;
+                      rgbTuple.B * 114) / 255000f;
             return result > Threshold;
         }
     }

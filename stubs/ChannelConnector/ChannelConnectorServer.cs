@@ -66,7 +66,7 @@ namespace ChannelConnector
                 while (listener.IsListening)
                 {
                     try { Handle(listener.GetContext()); }
-                    catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { }
+                    catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { }
                 }
             }) { IsBackground = true }.Start();
         }

@@ -119,14 +119,15 @@ namespace UIKit
     }
 
     /// <summary>
-    /// The stand-in device: iOS 17.
+    /// The stand-in device: iOS 17, unless a test sets another SystemVersion.
     /// </summary>
     public class UIDevice : NSObject
     {
         public static UIDevice CurrentDevice { get; } = new UIDevice();
         public NSUuid IdentifierForVendor { get; } = new NSUuid();
+        public string SystemVersion { get; set; } = "17.0";
 
-        public bool CheckSystemVersion(int major, int minor) => 17 > major || 17 == major && minor <= 0;
+        public bool CheckSystemVersion(int major, int minor) => new Version(SystemVersion) >= new Version(major, minor);
     }
 
     public class UIApplication : NSObject
@@ -267,7 +268,7 @@ namespace UIKit
     {
         private readonly List<UIView> subviews = new List<UIView>();
         private readonly List<NSLayoutConstraint> constraints = new List<NSLayoutConstraint>();
-        private readonly List<UIGestureRecognizer> gestureRecognizers = new List<UIGestureRecognizer>();
+        private List<UIGestureRecognizer> gestureRecognizers = new List<UIGestureRecognizer>();
 
         public UIView()
         {
@@ -288,6 +289,7 @@ namespace UIKit
         public UIView Superview { get; private set; }
         public UIView[] Subviews => subviews.ToArray();
         public NSLayoutConstraint[] Constraints => constraints.ToArray();
+        public UIGestureRecognizer[] GestureRecognizers { get => gestureRecognizers.ToArray(); set => gestureRecognizers = value.ToList(); }
         public UILayoutGuide SafeAreaLayoutGuide { get; } = new UILayoutGuide();
         public NSLayoutAnchor TopAnchor => new NSLayoutAnchor(this, NSLayoutAttribute.Top);
         public NSLayoutAnchor BottomAnchor => new NSLayoutAnchor(this, NSLayoutAttribute.Bottom);
@@ -326,6 +328,14 @@ namespace UIKit
         public void AddConstraints(params NSLayoutConstraint[] constraints) => this.constraints.AddRange(constraints);
 
         public void RemoveConstraint(NSLayoutConstraint constraint) => constraints.Remove(constraint);
+
+        public void RemoveConstraints(NSLayoutConstraint[] constraints) => this.constraints.RemoveAll(constraints.Contains);
+
+        public void RemoveFromSuperview()
+        {
+            Superview?.subviews.Remove(this);
+            Superview = null;
+        }
 
         public void SetNeedsUpdateConstraints()
         {

@@ -72,6 +72,25 @@ namespace TalvoNix.Mobile.SDK.Tests
         }
 
         [Fact]
+        public void KeyboardRaisesTheToolbarBeforeIOS11()
+        {
+            UIDevice.CurrentDevice.SystemVersion = "10.3";
+            try
+            {
+                using var screen = new ChatScreen();
+                var toolbar = screen.Chat.View.Subviews.OfType<UIToolbar>().Single();
+                var bottom = screen.Chat.View.Constraints.Single(c => c.FirstAttribute == NSLayoutAttribute.Bottom && (c.FirstItem == toolbar || c.SecondItem == toolbar));
+                screen.User(() => screen.Input.InputTextView.BecomeFirstResponder());
+                // How far the toolbar's bottom lies below the view's.
+                Assert.Equal(-336, bottom.FirstItem == toolbar ? bottom.Constant : -bottom.Constant);
+            }
+            finally
+            {
+                UIDevice.CurrentDevice.SystemVersion = "17.0";
+            }
+        }
+
+        [Fact]
         public void StatusBarStyleFollowsTheHeaderColour()
         {
             var chat = new TalvoNixEmbeddedChatViewController("{}");
@@ -81,6 +100,8 @@ namespace TalvoNix.Mobile.SDK.Tests
             try
             {
                 Assert.Equal(UIStatusBarStyle.DarkContent, chat.PreferredStatusBarStyle());
+                TalvoNixConfigManagerUI.HeaderBackgroundColor = (60, 60, 60);
+                Assert.Equal(UIStatusBarStyle.LightContent, chat.PreferredStatusBarStyle());
             }
             finally
             {
@@ -106,8 +127,15 @@ namespace TalvoNix.Mobile.SDK.Tests
             Assert.Equal((text.IndexOf("www"), "www.b.example".Length), ((int)range.Location, (int)range.Length));
             Assert.Null(attributed.GetAttribute(UIStringAttributeKey.UnderlineStyle, 0, out _));
 
-            Assert.Equal("open https://a.example/x\nopen www.b.example\n", await TestServer.Printed(() => { incoming.MessageLabel.Tap(); return Task.CompletedTask; }));
+            Assert.Equal("open https://a.example/x\nopen http://www.b.example\n", await TestServer.Printed(() => { incoming.MessageLabel.Tap(); return Task.CompletedTask; }));
             Assert.Equal("", await TestServer.Printed(() => { outgoing.MessageLabel.Tap(); return Task.CompletedTask; }));
+
+            // A reused cell shows the new message as a fresh cell would, and opens its link once.
+            var again = new TalvoNixMessage(TalvoNixMessageType.Incoming_AI, "Also at www.c.example", "Evo", "3", false);
+            incoming.Message = again;
+            var fresh = new TalvoNixIncomingCell(UITableViewCellStyle.Default, "Incoming") { Message = again };
+            Assert.Equal((fresh.ContentView.Subviews.Length, fresh.ContentView.Constraints.Length), (incoming.ContentView.Subviews.Length, incoming.ContentView.Constraints.Length));
+            Assert.Equal("open http://www.c.example\n", await TestServer.Printed(() => { incoming.MessageLabel.Tap(); return Task.CompletedTask; }));
         }
 
         [Fact]
@@ -150,10 +178,11 @@ namespace TalvoNix.Mobile.SDK.Tests
             screen.User(screen.Input.MicroPhoneButton.Tap);
             screen.User(screen.KeyboardButton.Tap);
             AVAudioInputNode.Say("hello");
-            screen.Run(5.5);
+            screen.Run(4);
             Assert.DoesNotContain(screen.Messages, message => message.IsCurrentUser);
 
-            // What was said is heard once recognition runs again.
+            // What was said is heard once recognition runs again, and the first session's
+            // five-second timer does not end this one before it is sent.
             screen.User(screen.KeyboardButton.Tap);
             screen.User(screen.Input.MicroPhoneButton.Tap);
             Assert.True(screen.RunUntil(() => screen.Messages.Any(message => message.IsCurrentUser), 4));

@@ -27,12 +27,12 @@ namespace TalvoNix.Mobile.SDK.Tests
 
             Assert.True(await rest.PostConvoMessageAsync("ignored", true, true));
             Assert.True(await rest.PostConvoMessageAsync("hello\nthere", true, false));
-            Assert.True(await rest.PostConvoMessageAsync("my balance", false, false));
+            Assert.True(await rest.PostConvoMessageAsync("my café balance", false, false));
 
             var posted = test.Server.Messages;
             Assert.Equal(("conv-1", "CONVERSATION_INITIALIZE", null), (posted[0].ConversationId, posted[0].Intent, posted[0].UserId));
             Assert.Equal(("hellothere", null), (posted[1].Utterance, posted[1].Token));
-            Assert.Equal(("my balance", "user-7", "secret-token"), (posted[2].Utterance, posted[2].UserId, posted[2].Token));
+            Assert.Equal(("my café balance", "user-7", "secret-token"), (posted[2].Utterance, posted[2].UserId, posted[2].Token));
         }
 
         [Fact]
@@ -72,8 +72,10 @@ namespace TalvoNix.Mobile.SDK.Tests
         public async Task FailsOnARejectedSignatureAndWhenOffline()
         {
             using var test = new TestServer();
-            Assert.False(await test.Rest(key: "wrong-key").PostConvoMessageAsync("hello", true, false));
-            Assert.Contains(test.Server.Requests, r => r.Path.EndsWith("/messages"));
+            var rejected = test.Rest(key: "wrong-key");
+            Assert.False(await rejected.PostConvoMessageAsync("hello", true, false));
+            Assert.Null(rejected.conversationId);
+            Assert.DoesNotContain(test.Server.Requests, r => r.Path.EndsWith("/messages"));
             Assert.Empty(test.Server.Messages);
 
             Connectivity.NetworkAccess = NetworkAccess.None;
