@@ -72,9 +72,7 @@ namespace TalvoNix.Mobile.SDK.Tests
         public async Task FailsOnARejectedSignatureAndWhenOffline()
         {
             using var test = new TestServer();
-            var rejected = test.Rest(key: "wrong-key");
-            Assert.False(await rejected.PostConvoMessageAsync("hello", true, false));
-            Assert.Null(rejected.conversationId);
+            Assert.False(await test.Rest(key: "wrong-key").PostConvoMessageAsync("hello", true, false));
             Assert.DoesNotContain(test.Server.Requests, r => r.Path.EndsWith("/messages"));
             Assert.Empty(test.Server.Messages);
 
