@@ -310,7 +310,7 @@ namespace UIKit
 
         public void AddSubview(UIView view)
         {
-            view.Superview?.subviews.Remove(view);
+            view.RemoveFromSuperview();
             subviews.Add(view);
             view.Superview = this;
         }
