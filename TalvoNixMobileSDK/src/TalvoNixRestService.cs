@@ -17,7 +17,7 @@ namespace TalvoNix.Mobile.SDK
         /// This header carries the request signature as "sha1=" followed by 40 lowercase hex
         /// characters.
         /// </summary>
-        private static readonly string _sigKey = "x-hub-signature";
+        private static readonly string _signatureHeader = "x-hub-signature";
         private static readonly string _applicationJson = "application/json";
         private static readonly string headerPrefix = "TALVONIX-";
         private static readonly string headerPrefixMobile = headerPrefix + "EM-";
@@ -44,8 +44,8 @@ namespace TalvoNix.Mobile.SDK
         /// Posts get 7 s and gets 1.8 s; each value is used both as HttpClient.Timeout and as the
         /// limit in MakeRequestWithTimeoutAsync.
         /// </summary>
-        private readonly TimeSpan postTimeoutMilliseconds = TimeSpan.FromMilliseconds(7000);
-        private readonly TimeSpan getTimeoutMilliseconds = TimeSpan.FromMilliseconds(1800);
+        private readonly TimeSpan postTimeout = TimeSpan.FromMilliseconds(7000);
+        private readonly TimeSpan getTimeout = TimeSpan.FromMilliseconds(1800);
         private readonly TalvoNixLogger _logger = new TalvoNixLogger();
         private readonly bool mockResponseOn = false;
         private int mockResponseCount = 5;
@@ -101,7 +101,7 @@ namespace TalvoNix.Mobile.SDK
                 client.DefaultRequestHeaders.Add(item.Key, item.Value);
             }
 
-            AddAnalyticss(client);
+            AddAnalytics(client);
             return client;
         }
 
@@ -110,10 +110,10 @@ namespace TalvoNix.Mobile.SDK
         /// copied from config Headers is removed first, so only this one is sent.
         /// </summary>
         private HttpClient CreateHttpClientWithHmac(string outgoingMessage) {
-            HttpClient client = CreateHttpClient (postTimeoutMilliseconds);
-            client.DefaultRequestHeaders.Remove(_sigKey);
+            HttpClient client = CreateHttpClient (postTimeout);
+            client.DefaultRequestHeaders.Remove(_signatureHeader);
 
-            client.DefaultRequestHeaders.Add (_sigKey, "sha1=" + GenerateHmac (outgoingMessage, _abeConfigManagerService.HmacKey));
+            client.DefaultRequestHeaders.Add (_signatureHeader, "sha1=" + GenerateHmac (outgoingMessage, _abeConfigManagerService.HmacKey));
             return client;
         }
 
@@ -156,7 +156,7 @@ namespace TalvoNix.Mobile.SDK
             {
                 messages = response != null && (int)response.StatusCode == 200
                    ? await HandleSuccessfulResponseAsync(response, type)
-                   : HandFailedResponse(response);
+                   : HandleFailedResponse(response);
                 
                 // Each message is logged with its reference id, but only when debug logging is on.
                 messages.ForEach(message => _logResponseForUser(message.Message, GetAbeId(response)));
@@ -172,8 +172,8 @@ namespace TalvoNix.Mobile.SDK
         {
             try
             {
-                using HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
-                HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events"), getTimeoutMilliseconds);
+                using HttpClient client = CreateHttpClient(getTimeout);
+                HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events"), getTimeout);
 
                 if (response != null)
                 {
@@ -242,8 +242,8 @@ namespace TalvoNix.Mobile.SDK
                     abeHeaderGetConvAttemptCount++;
                     abeHeaderGetConvPending = true;
 
-                    using HttpClient client = CreateHttpClient(getTimeoutMilliseconds);
-                    HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events" + cursor), getTimeoutMilliseconds);
+                    using HttpClient client = CreateHttpClient(getTimeout);
+                    HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events" + cursor), getTimeout);
 
                     if (response != null && (int)response.StatusCode == 200)
                     {
@@ -283,7 +283,7 @@ namespace TalvoNix.Mobile.SDK
             {
                 using var client = CreateHttpClientWithHmac("{}");
 
-                var response = await MakeRequestWithTimeoutAsync(client.PostAsync(GetConvoEndpoint(), ConvertToHttpContent("{}")), postTimeoutMilliseconds);
+                var response = await MakeRequestWithTimeoutAsync(client.PostAsync(GetConvoEndpoint(), ConvertToHttpContent("{}")), postTimeout);
 
                 await LogRequestAndResponse(response);
                 var body = await response.Content.ReadAsStringAsync();
@@ -314,8 +314,8 @@ namespace TalvoNix.Mobile.SDK
                 {
                     // At most two start attempts are made, and each one bumps the start-attempt
                     // counter.
-                    var sucess = await PostConvoStartAsync();
-                    if (!sucess)
+                    var success = await PostConvoStartAsync();
+                    if (!success)
                     {
                         var retry = await PostConvoStartAsync();
                         if (!retry) return false;
@@ -341,7 +341,7 @@ namespace TalvoNix.Mobile.SDK
                 abeHeaderPostMessagePending = true;
 
                 using HttpClient client = CreateHttpClientWithHmac(body);
-                HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.PostAsync(endpoint, ConvertToHttpContent(body)), postTimeoutMilliseconds);
+                HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.PostAsync(endpoint, ConvertToHttpContent(body)), postTimeout);
 
                 // Any response that arrives in time is counted here, whatever its status.
                 // IsSuccessful decides the return value.
@@ -399,7 +399,7 @@ namespace TalvoNix.Mobile.SDK
         /// <summary>
         /// Boolean flags go out as "True" or "False".
         /// </summary>
-        private void AddAnalyticss(HttpClient client) {
+        private void AddAnalytics(HttpClient client) {
             client.DefaultRequestHeaders.Add(abeHeaderConversationStartAttemptCountHeader, abeHeaderConversationStartAttemptCount.ToString());
             client.DefaultRequestHeaders.Add(abeHeaderPostMessageAttemptCountHeader, abeHeaderPostMessageAttemptCount.ToString());
             client.DefaultRequestHeaders.Add(abeHeaderPostMessagePendingHeader, abeHeaderPostMessagePending.ToString());
@@ -471,7 +471,7 @@ namespace TalvoNix.Mobile.SDK
         /// Builds one AI-typed message, e.g. error text + "\n\nStatus Code: 500\n" + reference id,
         /// with a random GUID id.
         /// </summary>
-        private List<TalvoNixIncomingMessage> HandFailedResponse(HttpResponseMessage response) {
+        private List<TalvoNixIncomingMessage> HandleFailedResponse(HttpResponseMessage response) {
 
             string defaultMessage = _abeConfigManagerService.UserFacingErrorMessage;
             string statusMessage = "\n\nStatus Code: " + ((int)response.StatusCode).ToString();
@@ -516,22 +516,22 @@ namespace TalvoNix.Mobile.SDK
                             {
                                 JToken payloadObj = eventObj["payload"];
                                 // Every source type other than AI_AGENT is shown as a human agent.
-                                TalvoNixMessageType type1 = (string)payloadObj["source"]["type"] == "AI_AGENT" ? TalvoNixMessageType.Incoming_AI : TalvoNixMessageType.Incoming_Human;
+                                TalvoNixMessageType messageType = (string)payloadObj["source"]["type"] == "AI_AGENT" ? TalvoNixMessageType.Incoming_AI : TalvoNixMessageType.Incoming_Human;
                                 string intent = (string)payloadObj["intent"];
                                 // Human agents show prefix + displayName + suffix. The AI always
                                 // shows AssistantNameBelowMessage.
-                                string agentName = type1 != TalvoNixMessageType.Incoming_AI ? TalvoNixConfigManagerUI.TeamMemberPrefix + (string)payloadObj["source"]["displayName"] + TalvoNixConfigManagerUI.TeamMemberSuffix : TalvoNixConfigManagerUI.AssistantNameBelowMessage;
+                                string agentName = messageType != TalvoNixMessageType.Incoming_AI ? TalvoNixConfigManagerUI.TeamMemberPrefix + (string)payloadObj["source"]["displayName"] + TalvoNixConfigManagerUI.TeamMemberSuffix : TalvoNixConfigManagerUI.AssistantNameBelowMessage;
 
                                 // Ids are the event id plus a 1-based index, so event "e7" with
                                 // two messages gives "e71" and "e72".
-                                int grp_id_cnt = 0;
+                                int messageIndex = 0;
                                 foreach (var message in payloadObj["payload"]["TEXT"]["messages"])
                                 {
-                                    grp_id_cnt++;
-                                    string gId = (string)eventObj["id"] + grp_id_cnt;
+                                    messageIndex++;
+                                    string messageId = (string)eventObj["id"] + messageIndex;
                                     // A message is flagged as an intro only when the event's
                                     // intent is CONVERSATION_INITIALIZE_EMBEDDED_MOBILE.
-                                    messages.Add(new TalvoNixIncomingMessage(GEmojiSharp.Emoji.Emojify((string)message["payload"]["text"]), type1, agentName, gId, intent == "CONVERSATION_INITIALIZE_EMBEDDED_MOBILE"));
+                                    messages.Add(new TalvoNixIncomingMessage(GEmojiSharp.Emoji.Emojify((string)message["payload"]["text"]), messageType, agentName, messageId, intent == "CONVERSATION_INITIALIZE_EMBEDDED_MOBILE"));
                                 }
                             }
                         }
