@@ -5,7 +5,7 @@ using System.Text;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.IO;
+using System.Net;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -154,7 +154,7 @@ namespace TalvoNix.Mobile.SDK
             }
             else
             {
-                messages = response != null && (int)response.StatusCode == 200
+                messages = response != null && response.StatusCode == HttpStatusCode.OK
                    ? await HandleSuccessfulResponseAsync(response, type)
                    : HandleFailedResponse(response);
                 
@@ -245,7 +245,7 @@ namespace TalvoNix.Mobile.SDK
                     using HttpClient client = CreateHttpClient(getTimeout);
                     HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events" + cursor), getTimeout);
 
-                    if (response != null && (int)response.StatusCode == 200)
+                    if (response != null && response.StatusCode == HttpStatusCode.OK)
                     {
                         abeHeaderGetConvPreviousAttemptSuccessCount++;
                         abeHeaderGetConvPending = false;
@@ -393,7 +393,7 @@ namespace TalvoNix.Mobile.SDK
         /// Only exactly 200 counts as success; 201 or 204 do not.
         /// </summary>
         private bool IsSuccessful(HttpResponseMessage response) {
-            return (int)response.StatusCode == 200;
+            return response.StatusCode == HttpStatusCode.OK;
         }
 
         /// <summary>
@@ -554,9 +554,8 @@ namespace TalvoNix.Mobile.SDK
             using HMACSHA1 hash = new HMACSHA1(Encoding.UTF8.GetBytes(key));
 
             byte[] bodyBytes = Encoding.UTF8.GetBytes(input);
-            MemoryStream stream = new MemoryStream(bodyBytes);
 
-            return hash.ComputeHash(stream).Aggregate("", (s, e) => s + String.Format("{0:x2}", e), s => s);
+            return hash.ComputeHash(bodyBytes).Aggregate("", (s, e) => s + String.Format("{0:x2}", e), s => s);
         }
 
         /// <summary>
