@@ -69,8 +69,8 @@ namespace TalvoNix.Mobile.SDK
                 agentDescriptionView.SetTextColor(colorHelper.ConvertColor(TalvoNixConfigManagerUI.AssistantNameBelowMessageFontColor));
                 agentDescriptionView.Text = message.AgentName;
 
-                TextView t = convertView.FindViewById<TextView>(Resource.Id.name);
-                t.SetBackgroundDrawable(DrawableCompat.Wrap(AppCompatResources.GetDrawable(context, TalvoNixConfigManagerUI.AndroidLogoResource)));
+                TextView logoView = convertView.FindViewById<TextView>(Resource.Id.name);
+                logoView.SetBackgroundDrawable(DrawableCompat.Wrap(AppCompatResources.GetDrawable(context, TalvoNixConfigManagerUI.AndroidLogoResource)));
             }
 
             TextView messageBodyView = convertView.FindViewById<TextView>(Resource.Id.message_body);
@@ -96,7 +96,7 @@ namespace TalvoNix.Mobile.SDK
             Drawable originalDrawable = AppCompatResources.GetDrawable(context, drawableId);
             Drawable wrappedDrawable = DrawableCompat.Wrap(originalDrawable);            
             // Packed ARGB int, e.g. (0, 120, 255) becomes 0xFF0078FF.
-            DrawableCompat.SetTint(wrappedDrawable, (int)colorHelper.ConvertColor(color));
+            DrawableCompat.SetTint(wrappedDrawable, colorHelper.ConvertColor(color));
             
             return wrappedDrawable;
                        
