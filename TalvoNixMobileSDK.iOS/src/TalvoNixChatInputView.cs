@@ -37,27 +37,25 @@ namespace TalvoNix.Mobile.SDK
             TranslatesAutoresizingMaskIntoConstraints = false;
 
 
-            var tempInputTextView = new UITextView
+            InputTextView = new UITextView
             {
                 TranslatesAutoresizingMaskIntoConstraints = false,
                 BackgroundColor = InputBackgroundColor
             };
 
-            tempInputTextView.ScrollIndicatorInsets = new UIEdgeInsets(5, 0, 5, 0);
-            tempInputTextView.TextContainerInset = new UIEdgeInsets(10, 10, 6, 4);
-            tempInputTextView.ScrollEnabled = false;
-            tempInputTextView.UserInteractionEnabled = true;
-            tempInputTextView.Font = UIFont.SystemFontOfSize(18);
-            tempInputTextView.TextAlignment = UITextAlignment.Natural;
-            tempInputTextView.ContentMode = UIViewContentMode.Redraw;
-            tempInputTextView.ReturnKeyType = UIReturnKeyType.Default;
+            InputTextView.ScrollIndicatorInsets = new UIEdgeInsets(5, 0, 5, 0);
+            InputTextView.TextContainerInset = new UIEdgeInsets(10, 10, 6, 4);
+            InputTextView.ScrollEnabled = false;
+            InputTextView.UserInteractionEnabled = true;
+            InputTextView.Font = UIFont.SystemFontOfSize(18);
+            InputTextView.TextAlignment = UITextAlignment.Natural;
+            InputTextView.ContentMode = UIViewContentMode.Redraw;
+            InputTextView.ReturnKeyType = UIReturnKeyType.Default;
             // The placeholder is emulated: LightGray text colour marks the text as placeholder
             // rather than user input.
-            tempInputTextView.TextColor = UIColor.LightGray;
-            tempInputTextView.Text = "Your Request";
-            tempInputTextView.AutocorrectionType = UITextAutocorrectionType.No;
-
-            InputTextView = tempInputTextView;
+            InputTextView.TextColor = UIColor.LightGray;
+            InputTextView.Text = "Your Request";
+            InputTextView.AutocorrectionType = UITextAutocorrectionType.No;
 
             InputTextView.Started += (object e, EventArgs p) =>
             {
@@ -95,15 +93,14 @@ namespace TalvoNix.Mobile.SDK
 
             BackgroundColor = UIColor.White;
 
-            var tempSendButton = new UIButton
+            this.SendButton = new UIButton
             {
                 TranslatesAutoresizingMaskIntoConstraints = false,
                 Font = _iconFont
             };
 
             // Nothing in this view enables Send; the owner must set Enabled.
-            tempSendButton.Enabled = false;
-            this.SendButton = tempSendButton;
+            this.SendButton.Enabled = false;
             this.SendButton.SetTitle("send", UIControlState.Normal);
 
             this.SendButton.SetTitleColor(TalvoNixConfigManagerUI.SendButtonEnabledFontColor.ToUIColor(), UIControlState.Normal);
@@ -142,12 +139,12 @@ namespace TalvoNix.Mobile.SDK
                 
             };
          
-            // Subview order sets z-order, and the mic button is on top. SetContraints must run
+            // Subview order sets z-order, and the mic button is on top. SetConstraints must run
             // after this line because it references these views and SpeechWave, which
             // AddSoundWaveAnimation creates.
             AddSubviews(this.InputTextView, this.SendButton, AddSoundWaveAnimation(), this.RecognizedSpeechLabel,this.MicroPhoneButton);
             AddConstraints(centerX, centerY);
-            SetContraints();
+            SetConstraints();
         }
 
         /// <summary>
@@ -209,7 +206,7 @@ namespace TalvoNix.Mobile.SDK
 
         }
 
-        private void SetContraints()
+        private void SetConstraints()
         {
             // The send button is fixed at 50pt, so the text view is the bar width minus 25 + 15 +
             // 50 + 15 = 105pt.
@@ -236,7 +233,7 @@ namespace TalvoNix.Mobile.SDK
             AddConstraint(NSLayoutConstraint.Create(SpeechWave, NSLayoutAttribute.Bottom, NSLayoutRelation.Equal, this, NSLayoutAttribute.Bottom, 1.0f, -25));
 
 
-            SetBottomContraints();
+            SetBottomConstraints();
             PinToTop(RecognizedSpeechLabel);
             PinToTop(InputTextView);
             CenterHorizontallyInView(RecognizedSpeechLabel);
@@ -251,7 +248,7 @@ namespace TalvoNix.Mobile.SDK
         /// The bottom constraints are kept in fields so ToggleBottomSafeAreaBuffer can change their
         /// constants later. They must exist before it is called.
         /// </summary>
-        private void SetBottomContraints() //constrains
+        private void SetBottomConstraints()
         {
             speechBottomConstraint = NSLayoutConstraint.Create(RecognizedSpeechLabel, NSLayoutAttribute.Bottom, NSLayoutRelation.Equal, this, NSLayoutAttribute.Bottom, 1, 0);
             inputTextViewBottomConstraint = NSLayoutConstraint.Create(InputTextView, NSLayoutAttribute.Bottom, NSLayoutRelation.Equal, this, NSLayoutAttribute.Bottom, 1, 0);
