@@ -75,7 +75,7 @@ namespace TalvoNix.Mobile.SDK
             TextColor = _themeFontColor,
             Font = UIFont.PreferredFootnote
         };
-        private NSTimer _poolingTimer;
+        private NSTimer _pollingTimer;
         private UIButton MicrophoneButton => _chatInputView.MicroPhoneButton;
         private LOTAnimationView SpeechWave => _chatInputView.SpeechWave;
         private UIButton SendButton => _chatInputView.SendButton;
@@ -154,7 +154,7 @@ namespace TalvoNix.Mobile.SDK
 
             // This repeats every second on the run loop that ViewDidLoad runs on. Each tick
             // retries the first message until it succeeds and then polls for replies.
-            _poolingTimer = NSTimer.CreateRepeatingScheduledTimer(1, e => {
+            _pollingTimer = NSTimer.CreateRepeatingScheduledTimer(1, e => {
                 SendFirstMessage();
 
                 CheckForMessages();
@@ -466,8 +466,8 @@ namespace TalvoNix.Mobile.SDK
         {
             // The bottom inset equals the part of the table that lies under the toolbar. For
             // example, a table ending at 700 and a toolbar starting at 640 gives a 60-point inset.
-            nfloat tableViewHeight = _tableView.Frame.GetMaxY() - _toolbar.Frame.GetMinY();
-            UIEdgeInsets insets = new UIEdgeInsets(0, 0, tableViewHeight, 0);
+            nfloat bottomInset = _tableView.Frame.GetMaxY() - _toolbar.Frame.GetMinY();
+            UIEdgeInsets insets = new UIEdgeInsets(0, 0, bottomInset, 0);
             _tableView.ContentInset = insets;
             _tableView.ScrollIndicatorInsets = insets;
         }
