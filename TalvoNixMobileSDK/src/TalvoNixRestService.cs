@@ -154,7 +154,7 @@ namespace TalvoNix.Mobile.SDK
             }
             else
             {
-                messages = response != null && response.StatusCode == HttpStatusCode.OK
+                messages = response != null && IsSuccessful(response)
                    ? await HandleSuccessfulResponseAsync(response, type)
                    : HandleFailedResponse(response);
                 
@@ -245,7 +245,7 @@ namespace TalvoNix.Mobile.SDK
                     using HttpClient client = CreateHttpClient(getTimeout);
                     HttpResponseMessage response = await MakeRequestWithTimeoutAsync(client.GetAsync(GetConvoEndpoint() + "/" + conversationId + "/" + "events" + cursor), getTimeout);
 
-                    if (response != null && response.StatusCode == HttpStatusCode.OK)
+                    if (response != null && IsSuccessful(response))
                     {
                         abeHeaderGetConvPreviousAttemptSuccessCount++;
                         abeHeaderGetConvPending = false;
